@@ -1,0 +1,7 @@
+/// <summary>
+/// Supplies an untyped cursor.
+/// </summary>
+internal interface ICursorProvider
+{
+	ICursor GetEnumerator();
+}
