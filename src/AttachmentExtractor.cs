@@ -60,7 +60,7 @@ internal sealed class AttachmentExtractor : PermissionSyncTask
     /// At most one of information and failure is set; both stay null when the task is not a
     /// MailContext.
     /// </summary>
-    public override void Import(IDocumentHandleProvider task, out ImportItem2 information, out IFailureInfo failure)
+    public override void CreateImporterForFileImportSub(IDocumentHandleProvider task, out ImportItem2 information, out IFailureInfo failure)
     {
         information = null;
         failure = null;
@@ -69,14 +69,14 @@ internal sealed class AttachmentExtractor : PermissionSyncTask
         if (message == null)
             return;
 
-        if (message.Message != null)
+        if (message.Message() != null)
         {
             try
             {
                 EvaluationVars messageVariables;
                 if (Config.GetBoolSetting("ExtractXmlBody", false))
                 {
-                    IEnumerable<MessagePart> attachments = message.Message.Attachments.OfType<MessagePart>();
+                    IEnumerable<MessagePart> attachments = message.Message().Attachments.OfType<MessagePart>();
                     // Exactly one attached message is required; the body parts are searched only
                     // when there are no attachments.
                     if (attachments.Count() > 1)
@@ -85,7 +85,7 @@ internal sealed class AttachmentExtractor : PermissionSyncTask
                     else if (attachments.Count() == 0)
                     {
                         // search in body
-                        attachments = message.Message.BodyParts.OfType<MessagePart>();
+                        attachments = message.Message().BodyParts.OfType<MessagePart>();
                         if (attachments.Count() != 1)
                             throw new ArgumentException("Es dürfen nur ein XML-Dokument pro Mail verarbeitet werden.");
                     }
@@ -100,13 +100,13 @@ internal sealed class AttachmentExtractor : PermissionSyncTask
                     }
                 }
 
-                messageVariables = MailVariableBuilder.CreateMessageVariables(message.Message);
+                messageVariables = MailVariableBuilder.CreateMessageVariables(message.Message());
 
                 ImportContext context = new ImportContext();
                 context.SetSource(message.GetHandle());
                 context.SetEntries(new List<NameValuePair>());
                 context.SetVariables(new EvaluationVars());
-                context.SetMessage(message.Message);
+                context.SetMessage(message.Message());
 
                 information = BuildContext(message, context, messageVariables);
             }

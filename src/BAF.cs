@@ -116,7 +116,7 @@ internal sealed class BafImportTask : ImportRunBase
     /// Produces either an item to import or a failure; both outputs may stay null when the provider
     /// is not an ExpressionEntry.
     /// </summary>
-    public override void ReadSource(IDocumentHandleProvider provider, out ImportItem2 item,
+    public override void CreateImporterForFileImportSub(IDocumentHandleProvider provider, out ImportItem2 item,
         out IFailureInfo failure)
     {
         // The definition matches on either the application name or the application id, but the

@@ -24,7 +24,7 @@ abstract class ImportHandlerBase : ErpTaskBase {
     /// Connect() if the connection fails, or 4 if the configuration and variables are not eligible
     /// for the resource importer.
     /// </summary>
-    public override (int step, IFilterPipeline state) PrepareContext(IImportJob job, EvaluationVars psiVars) {
+    public override (int result, IFilterPipeline pipeline) PrepareContext(IImportJob job, EvaluationVars psiVars) {
         int next = Connect();
         if (next != 0) {
             return (next, null);
@@ -43,7 +43,7 @@ abstract class ImportHandlerBase : ErpTaskBase {
     /// type, which is ignored silently. Every failure uses FatalPause and is keyed by the entry's
     /// handle.
     /// </summary>
-    public override void ActivityWorker(IDocumentHandleProvider currentState, out ImportItem2 work, out IFailureInfo error) {
+    public override void CreateImporterForFileImportSub(IDocumentHandleProvider currentState, out ImportItem2 work, out IFailureInfo error) {
         work = null;
         error = null;
 
@@ -160,9 +160,9 @@ sealed class PdfScanImporter : ImportHandlerBase, IPDFExtractor {
         return new[] { m_Pdfe.GetScanImportEntities(entry.GetLabel(), infos) };
     }
 
-    public override (int step, IFilterPipeline state) PrepareContext(IImportJob job, EvaluationVars psiVars) {
+    public override (int result, IFilterPipeline pipeline) PrepareContext(IImportJob job, EvaluationVars psiVars) {
         var ss = base.PrepareContext(job, psiVars);
-        if (ss.step == 0) {
+        if (ss.result == 0) {
             m_Pdfe = new PDFExtractor(this);
         }
         return ss;
@@ -240,12 +240,12 @@ sealed class XmlEntityImporter : XmlImportStep {
 }
 
 /// <summary>
-/// Import state that always watches "*.pdf" and groups files with VariableGroupProcessor, whatever
+/// Import state that always watches PDF files (the regex ^.*\.pdf$) and groups files with VariableGroupProcessor, whatever
 /// the configuration says.
 /// </summary>
 sealed class DefaultImportState : FileArchiver {
     protected override bool ValidatePattern(IConfig config) {
-        pattern = "*.pdf";
+        pattern = @"^.*\.pdf$";
         grouper = new VariableGroupProcessor();
         return true;
     }

@@ -63,11 +63,11 @@ internal sealed class ConflictPriorityCalculator : FileArchiver
     /// </summary>
     /// <param name="results">Verarbeitungsergebnisse</param>
     /// <returns>Fehlercode</returns>
-    public override int ProcessAttachments(IEnumerable<IFailureInfo> results)
+    public override int HandleFailures(IEnumerable<IFailureInfo> results)
     {
         // The results are materialised before the base call because the sequence is enumerated
         // again below.
-        int result = base.ProcessAttachments(results.ToArray());
+        int result = base.HandleFailures(results.ToArray());
         var dependencyMap = GetDependencies();
         if (dependencyMap == null || !dependencyMap.Any())
         {

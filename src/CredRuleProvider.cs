@@ -24,11 +24,11 @@ internal sealed class CredRuleProvider : IImportJob
         receiver.Execute();
     }
 
-    public IEnumerable<IDocumentHandleProvider> GetItems(EvaluationVars vars)
+    public IEnumerable<IDocumentHandleProvider> CollectItems(EvaluationVars vars)
     {
         // throttleInterval is passed to the receiver on every call; it defaults to 500 when not
         // configured.
-        foreach (MailContext item in receiver.GetItems(throttleInterval))
+        foreach (MailContext item in receiver.ReceiveMessages(throttleInterval))
         {
             foreach (KeyValuePair<string, object> keyValuePair in vars)
             {
@@ -63,6 +63,6 @@ internal sealed class CredRuleProvider : IImportJob
         throttleInterval = config.GetIntSetting("Throttle interval", 500);
     }
 
-    public int ReportFailures(IEnumerable<IFailureInfo> failures) => 
-        receiver.ReportFailures(failures);
+    public int HandleFailures(IEnumerable<IFailureInfo> failures) => 
+        receiver.ProcessAttachments(failures);
 }

@@ -3,6 +3,7 @@ using MelnoTec.Common.Expression;
 using MelnoTec.DMS.Connection.Types;
 using System.Collections;
 using System.Collections.Generic;
+using WeldaVik;
 
 /// <summary>
 /// Name source and pipeline base whose names are the root entries from the shared connection

@@ -132,7 +132,7 @@ internal sealed class ErpViewImportAction : ErpTaskBase
         }
     }
 
-    public override void GetRecord(IDocumentHandleProvider source, out ImportItem2 record, out IFailureInfo errorRecord)
+    public override void CreateImporterForFileImportSub(IDocumentHandleProvider source, out ImportItem2 record, out IFailureInfo errorRecord)
     {
         record = null;
         errorRecord = null;

@@ -23,7 +23,7 @@ internal sealed class ErrorResult : IFailureInfo, IDocumentHandleProvider
     }
 
     /// <summary>
-    /// Stores the handle of the failed item; CommitResults reads it through GetHandle to record the
+    /// Stores the handle of the failed item; ProcessAttachments reads it through GetHandle to record the
     /// mail's UID.
     /// </summary>
     public void SetMessageKey(ArchiveItemBase value)

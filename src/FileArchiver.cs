@@ -6,6 +6,7 @@ using System.Text.RegularExpressions;
 using MelnoTec.Common;
 using MelnoTec.Common.Expression;
 using MelnoTec.ERP.Util;
+using WeldaVik;
 
 /// <summary>
 /// Import source that finds input files by a regex on the file name and passes the regex groups on
@@ -19,7 +20,7 @@ class FileArchiver : IImportJob
 
     /// <summary>
     /// Result of grouper.Resolve: group key mapped to each file path in that group, with that
-    /// file's variables. HandleResults reads this from the last GetInputFiles call.
+    /// file's variables. HandleFailures reads this from the last CollectItems call.
     /// </summary>
     private Dictionary<string, Dictionary<string, EvaluationVars>> m_files;
     private Stack<NamedSettings> m_fileGroups;
@@ -30,7 +31,7 @@ class FileArchiver : IImportJob
     private bool m_deletePath;
     private string m_skippedPath;
     /// <summary>
-    /// Files whose move failed are kept here and retried on the next GetInputFiles until the move
+    /// Files whose move failed are kept here and retried on the next CollectItems until the move
     /// succeeds. Execute clears these lists.
     /// </summary>
     private List<string> m_succeeded = new List<string>();
@@ -49,7 +50,7 @@ class FileArchiver : IImportJob
     /****************************************************************************
     * 
     */
-    public IEnumerable<IDocumentHandleProvider> GetInputFiles(EvaluationVars _args)
+    public IEnumerable<IDocumentHandleProvider> CollectItems(EvaluationVars _args)
     {
         List<ExpressionEntry> rInputFiles = new List<ExpressionEntry>();
 
@@ -204,7 +205,7 @@ class FileArchiver : IImportJob
                         }
                     }
 
-                    // A listing error ends the search with an empty stack, which GetInputFiles
+                    // A listing error ends the search with an empty stack, which CollectItems
                     // treats as "no files".
                     m_fileGroups.Push(groupedFile);
                 }
@@ -368,7 +369,7 @@ class FileArchiver : IImportJob
     public void Execute()
     {
         // Ends the cycle: resets the search and retry lists and disposes the lock, so the next
-        // GetInputFiles searches again and a new lock is made.
+        // CollectItems searches again and a new lock is made.
         m_fileGroups = null;
         m_skipped.Clear();
         m_succeeded.Clear();
@@ -746,7 +747,7 @@ class FileArchiver : IImportJob
     /****************************************************************************
     * 
     */
-    public virtual int HandleResults(IEnumerable<IFailureInfo> _results)
+    public virtual int HandleFailures(IEnumerable<IFailureInfo> _results)
     {
         int rExitCode = 0;
 
@@ -808,7 +809,7 @@ class FileArchiver : IImportJob
         }
 
         // Moves that failed this run raise the exit code to at least 5 (processed) or 6 (error),
-        // and they are retried on the next GetInputFiles.
+        // and they are retried on the next CollectItems.
         if (m_succeeded.Any())
         {
             rExitCode = Math.Max(rExitCode, 5);

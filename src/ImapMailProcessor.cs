@@ -98,7 +98,7 @@ internal sealed class ImapMailProcessor : MailSenderBase
         return file;
     }
 
-    internal override IEnumerable<MailContext> __ncab11c143949e9ad57b6f142(int numberOfFilesToRead)
+    internal override IEnumerable<MailContext> ReceiveMessages(int numberOfFilesToRead)
     {
         // Reads past the mails that earlier failed and still sit in the source folder, so a full
         // batch can be returned even though those are skipped. Example: 10 requested, 3 failed
@@ -141,7 +141,7 @@ internal sealed class ImapMailProcessor : MailSenderBase
         }
     }
 
-    internal override int __na96dabb96f681e7167b22923(IEnumerable<IFailureInfo> searchResults)
+    internal override int ProcessAttachments(IEnumerable<IFailureInfo> searchResults)
     {
         int num = 0;
         int num2 = 0;

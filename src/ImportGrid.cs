@@ -68,8 +68,8 @@ internal sealed class ImporterSelector : ImportRunBase {
     #region Public Methods
     public ImporterSelector(string erpAction, IConfig config) : base(erpAction, config) { }
 
-    public override (int step, IFilterPipeline state) PrepareContext(IImportJob job, EvaluationVars psiVars) {
-        // Exit step 100 means the DMS connection failed. No importer is chosen, so ActivityWorker
+    public override (int result, IFilterPipeline pipeline) PrepareContext(IImportJob job, EvaluationVars psiVars) {
+        // Exit step 100 means the DMS connection failed. No importer is chosen, so CreateImporterForFileImportSub
         // must not run after this.
         if (!Singleton<ConnectionManager, ConnectionManager>.Instance.Connect(ConnectionManager.GetConnectionSection(Config), Constants.CFGPARAM_CONNECTION_NAME, ConnectionManager.ResolveUser(Config), false)) {
             Logging.WriteError("Connection to DMS could not be established");
@@ -92,8 +92,8 @@ internal sealed class ImporterSelector : ImportRunBase {
         return m_Importer.PrepareContext(job, psiVars);
     }
 
-    public override void ActivityWorker(IDocumentHandleProvider state, out ImportItem2 work, out IFailureInfo error) {
-        m_Importer.ActivityWorker(state, out work, out error);
+    public override void CreateImporterForFileImportSub(IDocumentHandleProvider state, out ImportItem2 work, out IFailureInfo error) {
+        m_Importer.CreateImporterForFileImportSub(state, out work, out error);
     }
     #endregion Public Methods
 

@@ -8,6 +8,7 @@ using MelnoTec.Common;
 using MelnoTec.Common.Expression;
 using MelnoTec.DMS.Connection.Types;
 using Newtonsoft.Json;
+using WeldaVik;
 
 using PacImportResult = MelnoTec.DMS.Connection.DMSXImport.PacImportResult;
 using PacImportNegativeResponse = MelnoTec.DMS.Connection.DMSXImport.PacImportNegativeResponse;

@@ -25,9 +25,9 @@ internal sealed class ImportTask : ImportProcessorBase
         }
 
         // Uses "entryid" as the default target expression when none is configured.
-        if (string.IsNullOrEmpty(importConfig.GetMachineName()))
+        if (string.IsNullOrEmpty(importConfig.GetFolderPath()))
         {
-            importConfig.SetMachineName("entryid");
+            importConfig.SetFolderPath("entryid");
         }
 
         return true;
@@ -52,10 +52,10 @@ internal sealed class ImportTask : ImportProcessorBase
                     continue;
                 }
 
-                string foldertest = ExpressionProcessing.Process(importConfig.GetMachineName(), attachment.GetEvaluationVars());
+                string foldertest = ExpressionProcessing.Process(importConfig.GetFolderPath(), attachment.GetEvaluationVars());
 
                 // Forces a trailing slash so the expanded text is handled as a folder path by
-                // InsertByPath.
+                // ImportFile.
                 if (!foldertest.EndsWith("/", StringComparison.InvariantCultureIgnoreCase))
                 {
                     foldertest += "/";
@@ -63,7 +63,7 @@ internal sealed class ImportTask : ImportProcessorBase
 
                 const int cache = 524288;
 
-                // The message is written on a separate dispatcher thread while InsertByPath reads
+                // The message is written on a separate dispatcher thread while ImportFile reads
                 // from the pipe. Writing first on this thread could block once the 512 KiB buffer
                 // fills. The stream is closed on both success and failure so the reader sees the
                 // end.
@@ -87,10 +87,10 @@ internal sealed class ImportTask : ImportProcessorBase
 
                     string entryId;
                     string entryFile;
-                    // inreaderror is read after InsertByPath has drained the stream, by which
+                    // inreaderror is read after ImportFile has drained the stream, by which
                     // point the writer has closed it, so a write failure marks the message as
                     // failed even if the insert reported success.
-                    if (!job.InsertByPath(false, foldertest, stream, attachment.GetEvaluationVars(), attachment.GetRecords(), null, out entryId, out entryFile) || inreaderror != null || string.IsNullOrEmpty(entryId))
+                    if (!job.ImportFile(false, foldertest, stream, attachment.GetEvaluationVars(), attachment.GetRecords(), null, out entryId, out entryFile) || inreaderror != null || string.IsNullOrEmpty(entryId))
                     {
                         ErrorResult failed = new ErrorResult();
                         failed.SetMessageKey(attachment.GetHandle());

@@ -7,6 +7,7 @@ using MelnoTec.Common;
 using MelnoTec.Common.Expression;
 using MelnoTec.ERP.Util;
 using MimeKit;
+using WeldaVik;
 
 /// <summary>
 /// Reads mail files; depending on a config flag it imports either the message itself or the single
@@ -51,7 +52,7 @@ internal sealed class MailFileImporter : PermissionSyncTask
         return (0, processor);
     }
 
-    public override void CreateItem(IDocumentHandleProvider provider, out ImportItem2 item, out IFailureInfo failure)
+    public override void CreateImporterForFileImportSub(IDocumentHandleProvider provider, out ImportItem2 item, out IFailureInfo failure)
     {
         item = null;
         failure = null;

@@ -6,6 +6,7 @@ using System.Text.RegularExpressions;
 using MelnoTec.Common;
 using MelnoTec.Common.Expression;
 using MelnoTec.DMS.Connection;
+using Types = MelnoTec.DMS.Connection.Types;
 
 internal abstract class PermissionSyncTask : SettingsProviderBase
 {
@@ -36,7 +37,7 @@ internal abstract class PermissionSyncTask : SettingsProviderBase
     /// filter. Any failure returns ErrorResult (4); a non-zero result from ExecuteRequest is passed
     /// through unchanged.
     /// </summary>
-    protected override (int, IFilterPipeline) Evaluate(IImportJob job, EvaluationVars evaluationVars)
+    protected override (int, IFilterPipeline) CreatePipeline(IImportJob job, EvaluationVars evaluationVars)
     {
         // Input parameters
         (int, IFilterPipeline) result;

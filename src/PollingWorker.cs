@@ -74,13 +74,13 @@ internal abstract class PollingWorker : SessionBase
                         Console.WriteLine("Abbruch wegen WindowsService Stop().");
                         return -1;
                     }
-                    Logging.WriteInfo("Controller '{0}': Prozess wird gestartet...", config.Name);
+                    Logging.WriteInfo("Controller '{0}': Prozess wird gestartet...", config.Name());
 
                     // With forceRunOld the delay comes from ComputeSeconds, otherwise from
                     // GetExtraDelay; the cycle keeps the maximum over all due schedules.
                     highestSleepTime = Math.Max(forceRunOld ? config.ComputeSeconds() : config.GetExtraDelay(), highestSleepTime);
 
-                    Logging.WriteInfo("Controller '{0}': Prozess abgelaufen.", config.Name);
+                    Logging.WriteInfo("Controller '{0}': Prozess abgelaufen.", config.Name());
                     // Marked as run only after its delay is computed; an exception before this
                     // leaves the schedule due on the next cycle.
                     config.MarkRun();
@@ -162,7 +162,7 @@ internal abstract class PollingWorker : SessionBase
     /// <summary>
     /// The flag ends the loop and setting the event wakes a thread that is waiting between cycles.
     /// </summary>
-    public override void Stop()
+    public override void Close()
     {
         StopingController = true;
         _stopFlag.Set();
@@ -191,7 +191,7 @@ internal abstract class PollingWorker : SessionBase
     protected bool SetJobs(IEnumerable<RunSchedule> newConfigs)
     {
         var configsToRemove = from oldCC in _configs
-                              where !newConfigs.Any(newCC => newCC.Name.Equals(oldCC.Name))
+                              where !newConfigs.Any(newCC => newCC.Name().Equals(oldCC.Name()))
                               select oldCC;
 
         // ToArray materializes the query first, so the list is not modified while it is being
@@ -203,7 +203,7 @@ internal abstract class PollingWorker : SessionBase
 
         foreach (RunSchedule config in newConfigs)
         {
-            RunSchedule matchingController = _configs.FirstOrDefault(c => c.Name.Equals(config.Name));
+            RunSchedule matchingController = _configs.FirstOrDefault(c => c.Name().Equals(config.Name()));
 
             if (matchingController == null)
                 _configs.Add(config);

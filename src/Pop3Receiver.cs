@@ -28,7 +28,7 @@ internal sealed class Pop3Receiver : MailSenderBase
     /// Iterator: the connection is opened only on first enumeration and closed in finally when
     /// enumeration ends or is abandoned.
     /// </summary>
-    internal override IEnumerable<MailContext> ControllerTasks(int entryLimit)
+    internal override IEnumerable<MailContext> ReceiveMessages(int entryLimit)
     {
         try
         {
@@ -93,7 +93,7 @@ internal sealed class Pop3Receiver : MailSenderBase
     /// Commits results only in Delete mode; successful mails are removed from the server and all
     /// other mails are remembered so they are skipped later.
     /// </summary>
-    internal override int CommitResults(IEnumerable<IFailureInfo> results)
+    internal override int ProcessAttachments(IEnumerable<IFailureInfo> results)
     {
         if (Context.GetMode() == ProcessMode.Delete)
         {

@@ -23,7 +23,7 @@ internal sealed class SearchStep : SettingsProviderBase
 		return fileArchiver;
 	}
 
-	protected override (int, IFilterPipeline) __n2093ff7a42befeb4e8acd256(IImportJob job, EvaluationVars vars)
+	protected override (int, IFilterPipeline) CreatePipeline(IImportJob job, EvaluationVars vars)
 	{
 		EntryNameProviderBase entryNameProvider = null;
 		try
@@ -54,7 +54,7 @@ internal sealed class SearchStep : SettingsProviderBase
 		return (0, entryNameProvider);
 	}
 
-	public override void __ne1ec14a005cb4adefb20cb27(IDocumentHandleProvider import, out ImportItem2 file, out IFailureInfo fileError)
+	public override void CreateImporterForFileImportSub(IDocumentHandleProvider import, out ImportItem2 file, out IFailureInfo fileError)
 	{
 		file = null;
 		fileError = null;

@@ -31,7 +31,7 @@ public sealed class ServiceHost : ServiceBase
         this.CanHandlePowerEvent = this.reader.IsEmpty();
         this.CanHandleSessionChangeEvent = this.reader.HasNext();
         this.CanPauseAndContinue = this.reader.CanRead();
-        this.CanShutdown = this.reader.CanClose();
+        this.CanShutdown = this.reader.IsOpen();
         this.CanStop = this.reader.IsFinished();
     }
 

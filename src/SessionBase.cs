@@ -23,7 +23,7 @@ public abstract class SessionBase : IImportReader, IDisposable {
         return false;
     }
 
-    public virtual bool IsAborted() {
+    public virtual bool IsOpen() {
         return false;
     }
 

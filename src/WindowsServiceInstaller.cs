@@ -6,6 +6,8 @@ using System.Security.Principal;
 using System.ServiceProcess;
 using MelnoTec.Common;
 
+[assembly: ServiceName("ImportService", "Import Service")]
+
 /// <summary>
 /// Picked up by installutil and ManagedInstallerClass because of RunInstaller(true).
 /// </summary>

@@ -1,6 +1,7 @@
 using System.IO;
 using MelnoTec.Common;
 using MelnoTec.Common.Expression;
+using WeldaVik;
 
 /// <summary>
 /// Job that reports entries whose file is missing and forwards existing ones for import.

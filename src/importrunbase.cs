@@ -36,7 +36,7 @@ internal abstract class ImportRunBase : RunSchedule
 
     /// <summary>
     /// Exit codes: 0 success, 1 exception, 2 no importer ever returned, 4 no job configured, 100 no
-    /// filter pipeline, else the PrepareContext code or the highest AfterImport code.
+    /// filter pipeline, else the PrepareContext code or the highest HandleFailures code.
     /// </summary>
     internal override int ComputeSeconds()
     {
@@ -68,7 +68,7 @@ internal abstract class ImportRunBase : RunSchedule
 
             bool anyXmlImporterReturned = false;
 
-            // Repeats while a pass yielded any importer; GetXmlImporters must eventually return
+            // Repeats while a pass yielded any importer; CollectItems must eventually return
             // none or the loop never ends.
             do
             {
@@ -77,7 +77,7 @@ internal abstract class ImportRunBase : RunSchedule
                 subImports.Clear();
                 results.Clear();
 
-                foreach (IDocumentHandleProvider importer in context.GetXmlImporters(eContextVars))
+                foreach (IDocumentHandleProvider importer in context.CollectItems(eContextVars))
                 {
                     anyXmlImporterReturned = true;
 
@@ -127,13 +127,13 @@ internal abstract class ImportRunBase : RunSchedule
 
                 if (results.Count > 0)
                 {
-                    // Filter failures join the per-item failures so AfterImport sees both.
+                    // Filter failures join the per-item failures so HandleFailures sees both.
                     subImports.AddRange(filesPack.Filter(results));
                 }
 
                 // Math.Max keeps the worst code across passes, so a later clean pass cannot hide
                 // an earlier failure.
-                exitCode = Math.Max(exitCode, context.AfterImport(subImports));
+                exitCode = Math.Max(exitCode, context.HandleFailures(subImports));
             } while (xmlImportSuccess);
 
             if (!anyXmlImporterReturned)

@@ -307,7 +307,7 @@ namespace WeldaVik
 
             // Read before the file is created, so a missing date setting fails without leaving a
             // half-imported file.
-            createDate = m_actionSettings.GetSettings().GetDateTime(fileVariables);
+            createDate = m_actionSettings.GetSettings().ResolveDate(fileVariables);
           }
         }
 

@@ -21,7 +21,7 @@ namespace WeldaVik
       {
         try
         {
-          Logging.WriteInfo("DMS-Import wird gestartet für: {0}", param.GetSource().GetName());
+          Logging.WriteInfo("DMS-Import wird gestartet für: {0}", param.GetSource().GetLabel());
           using (Stream fileStream = param.OpenStream())
           {
             BackgroundTask<MelnoTec.DMS.Connection.Types.ScanImportResult> task = Singleton<ConnectionManager, ConnectionManager>.Instance.CurrentDmsConnection().ScanImport(fileStream, null);
@@ -62,7 +62,7 @@ namespace WeldaVik
           locked.SetMessageKey(param.GetHandle());
           // e is always set here, so status 7 is always used.
           locked.SetStatus(e != null ? 7 : 3); // "FIle locked", else "Job Error"
-          locked.SetMessage(string.Format("DMS-Import fehlgeschlagen für: {0}, Fehler: {1}", param.GetSource().GetName(), e.Unwrap().Message));
+          locked.SetMessage(string.Format("DMS-Import fehlgeschlagen für: {0}, Fehler: {1}", param.GetSource().GetLabel(), e.Unwrap().Message));
           // A locked file is marked to be tried again rather than failed.
           locked.SetKind(ResultKind.Try);
           locked.SetError(e);

@@ -1,0 +1,12 @@
+namespace MelnoTec.Common
+{
+	/// <summary>
+	/// Ignores all progress.
+	/// </summary>
+	public class DummyProgressStatus : IProgressStatus
+	{
+		public void SetStatus(double progress, string text)
+		{
+		}
+	}
+}

@@ -1,0 +1,94 @@
+// Stand-in for the ERP REST server: a local folder, named by the file URI in info.Token (the DMS
+// `Rest-API` plugin value), is the ERP. Its settings file erp.json holds the ERPRootProperties;
+// imported rows and ResX import files are stored under imports/ in that folder.
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Xml.Linq;
+using MelnoTec.Common;
+using MelnoTec.ERP.Connection.ServerConnection;
+using Newtonsoft.Json;
+
+namespace MelnoTec.ERP.Connection.ServerREST
+{
+	public interface IERPServerRESTConnectionInfo : IERPServerConnectionInfo
+	{
+		string Token { get; }
+	}
+
+	public class ERPServerRESTConnection : ERPConnection
+	{
+		private readonly string folder;
+		private bool connected;
+
+		public ERPServerRESTConnection(IERPServerRESTConnectionInfo info)
+		{
+			folder = new Uri(info.Token).LocalPath;
+		}
+
+		/// <summary>
+		/// Opens the session; throws when the settings file can't be read.
+		/// </summary>
+		public override void InitializeSession()
+		{
+			GetRootProperties();
+			connected = true;
+		}
+
+		public override void ConnectionDisconnected()
+		{
+			connected = false;
+		}
+
+		/// <summary>
+		/// Reads the settings file each time, so a changed file shows on the next read.
+		/// </summary>
+		public override ERPRootProperties GetRootProperties()
+		{
+			return JsonConvert.DeserializeObject<ERPRootProperties>(File.ReadAllText(Path.Combine(folder, "erp.json")));
+		}
+
+		/// <summary>
+		/// Writes the rows to imports/&lt;name&gt;-&lt;time&gt;.json.
+		/// </summary>
+		public override Task ImportData(string name, int index, string[] fields, string[][] rows, object x)
+		{
+			return Task.Run(() =>
+			{
+				var data = new { Name = name, DialogRef = index, Fields = fields, Rows = rows };
+				File.WriteAllText(NewImportPath(name, ".json"), JsonConvert.SerializeObject(data, Formatting.Indented));
+			});
+		}
+
+		/// <summary>
+		/// Stores the ResX import file under imports/ and answers Success for each of its transactions.
+		/// </summary>
+		public override Task<ResXImportResult[]> ImportEntities(Stream stream, IProgressStatus progress)
+		{
+			return Task.Run(() =>
+			{
+				string path = NewImportPath("entities", ".xml");
+				using (FileStream file = File.Create(path))
+				{
+					stream.CopyTo(file);
+				}
+
+				return XDocument.Load(path).Root.Elements("Transaction")
+					.Select(t => new ResXImportResult((string)t.Attribute("Id"), RequestResultType.Success, null))
+					.ToArray();
+			});
+		}
+
+		private string NewImportPath(string name, string extension)
+		{
+			if (!connected)
+			{
+				throw new InvalidOperationException("The ERP session is not open.");
+			}
+
+			string dir = Directory.CreateDirectory(Path.Combine(folder, "imports")).FullName;
+			return Path.Combine(dir, name + "-" + DateTime.Now.ToString("yyyyMMdd-HHmmss-fff") + "-" + Guid.NewGuid().ToString("N").Substring(0, 6) + extension);
+		}
+	}
+}

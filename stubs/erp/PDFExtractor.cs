@@ -1,0 +1,81 @@
+// Stand-in for the ERP library's scan extractor (no package analyses scans): one ScanImportInfo per
+// PDF file and one entity of type "Scan" (FileName, Content) per info, for the owner's view action.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using MelnoTec.Common;
+using MelnoTec.Common.ResXImport;
+using MelnoTec.ERP.Connection;
+using MelnoTec.ERP.Util.ScanImporter;
+
+namespace MelnoTec.ERP.Util
+{
+	public interface IPDFExtractor
+	{
+		ERPViewAction ViewAction { get; }
+
+		ERPConnection ERPConnection { get; }
+
+		IProgressStatus ProgressStatus { get; }
+
+		void SetWaitMessage(string value);
+
+		void SetWaitSubMessage(string value);
+	}
+
+	public class PDFExtractor
+	{
+		private readonly IPDFExtractor owner;
+
+		public PDFExtractor(IPDFExtractor owner)
+		{
+			this.owner = owner;
+		}
+
+		/// <summary>
+		/// One info when the file starts with %PDF, else none.
+		/// </summary>
+		public List<ScanImportInfo> GetScanImportInfos(string path)
+		{
+			var infos = new List<ScanImportInfo>();
+			byte[] head = new byte[4];
+			using (Stream stream = Open(path))
+			{
+				if (stream.Read(head, 0, 4) == 4 && Encoding.ASCII.GetString(head) == "%PDF")
+				{
+					infos.Add(new ScanImportInfo(path));
+				}
+			}
+
+			return infos;
+		}
+
+		public ResXImportEntityCollection GetScanImportEntities(string path, List<ScanImportInfo> infos)
+		{
+			ERPViewAction action = owner.ViewAction ?? throw new InvalidOperationException("The ERP has no picture grid action for scans.");
+			var collection = new ResXImportEntityCollection(action.ActionName);
+			foreach (ScanImportInfo info in infos)
+			{
+				owner.SetWaitSubMessage(info.File);
+				var entity = new ResXImportEntity("Scan");
+				entity.Fields["FileName"] = Path.GetFileName(info.File);
+				using (Stream stream = Open(info.File))
+				using (var content = new MemoryStream())
+				{
+					stream.CopyTo(content);
+					entity.Fields["Content"] = content.ToArray();
+				}
+
+				collection.Entities.Add(entity);
+			}
+
+			return collection;
+		}
+
+		private static Stream Open(string path)
+		{
+			return new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+		}
+	}
+}
