@@ -524,9 +524,9 @@ internal sealed class ConnectionManager : Singleton<ConnectionManager>
         // Uncached entries
         for (int i = lastentry; i < pathinfos.Count; ++i)
         {
-            // The first key is built from a prefix that already starts with "\", so each level's
-            // key matches the form PathInfoCache produces.
-            parentid = UtilityFunctions.PathJoin(parentid, pathinfos[i]);
+            // Each level's key is built by PathInfoCache ("\" on every platform), so the cache
+            // lookups above find it.
+            parentid = PathInfoCache(pathinfos.Take(i + 1).ToArray());
             parentid = parentid.TrimTrailingSeparators();
 
             toggleresult = EntryLookup(toggleresult, pathinfos[i], autoCreate, parentid, reportMissing);

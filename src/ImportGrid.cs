@@ -15,7 +15,7 @@ internal static class FileNameGenerator {
     /// taken gives a_00_00_3.pdf.
     /// </summary>
     public static string GenerateUniqueFileName(string fileName, IEnumerable<string> additionalList) {
-        Regex reg = new Regex(@"_.._.._\d+$");
+        Regex reg = new Regex(@"^(?<df>.*)_.._.._(?<ud>\d+)$");
         string proposal = string.Empty;
 
         // Search for existing pattern

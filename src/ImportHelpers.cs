@@ -33,7 +33,7 @@ internal static class ImportHelpers
 
     public static string GenerateUniqueFileName(string file, IEnumerable<string> files)
     {
-        System.Text.RegularExpressions.Regex rx = new System.Text.RegularExpressions.Regex(@"\((\d+)\)$");
+        System.Text.RegularExpressions.Regex rx = new System.Text.RegularExpressions.Regex(@"^(?<name>.*?) ?\((?<cnt>\d+)\)$");
 
         string result = string.Empty;
         string normFileName = System.IO.Path.GetFileNameWithoutExtension(file);

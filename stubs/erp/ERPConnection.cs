@@ -11,7 +11,8 @@ namespace MelnoTec.ERP.Connection
 	public abstract class ERPConnection : IDisposable
 	{
 		/// <summary>
-		/// Raised on server notifications; the file-backed stand-in sends none.
+		/// Raised on server notifications (ERPServerRESTConnection: SystemConfigurationChanged when its
+		/// settings file changes).
 		/// </summary>
 		public event EventHandler<NotificationEventArgs> OnNotificationReceive;
 
@@ -34,6 +35,11 @@ namespace MelnoTec.ERP.Connection
 
 		public virtual void Dispose()
 		{
+		}
+
+		protected void Notify(params Notification[] notifications)
+		{
+			OnNotificationReceive?.Invoke(this, new NotificationEventArgs(notifications));
 		}
 	}
 }

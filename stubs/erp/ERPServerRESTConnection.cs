@@ -1,12 +1,16 @@
 // Stand-in for the ERP REST server: a local folder, named by the file URI in info.Token (the DMS
 // `Rest-API` plugin value), is the ERP. Its settings file erp.json holds the ERPRootProperties;
-// imported rows and ResX import files are stored under imports/ in that folder.
+// imported rows and ResX import files are stored under imports/ in that folder (a ResX transaction
+// whose Data names no view action of erp.json is answered Error). While the session is open, a change
+// of erp.json is announced as a SystemConfigurationChanged notification.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using MelnoTec.Common;
+using MelnoTec.DMS.Connection.Types;
 using MelnoTec.ERP.Connection.ServerConnection;
 using Newtonsoft.Json;
 
@@ -21,6 +25,7 @@ namespace MelnoTec.ERP.Connection.ServerREST
 	{
 		private readonly string folder;
 		private bool connected;
+		private FileSystemWatcher watcher;
 
 		public ERPServerRESTConnection(IERPServerRESTConnectionInfo info)
 		{
@@ -34,11 +39,23 @@ namespace MelnoTec.ERP.Connection.ServerREST
 		{
 			GetRootProperties();
 			connected = true;
+			watcher = new FileSystemWatcher(folder, "erp.json");
+			watcher.Changed += OnSettingsChanged;
+			watcher.Created += OnSettingsChanged;
+			watcher.Renamed += OnSettingsChanged;
+			watcher.EnableRaisingEvents = true;
 		}
 
 		public override void ConnectionDisconnected()
 		{
 			connected = false;
+			watcher?.Dispose();
+			watcher = null;
+		}
+
+		public override void Dispose()
+		{
+			ConnectionDisconnected();
 		}
 
 		/// <summary>
@@ -62,7 +79,8 @@ namespace MelnoTec.ERP.Connection.ServerREST
 		}
 
 		/// <summary>
-		/// Stores the ResX import file under imports/ and answers Success for each of its transactions.
+		/// Stores the ResX import file under imports/ and answers each of its transactions: Success, or
+		/// Error when its Data names no view action of the ERP.
 		/// </summary>
 		public override Task<ResXImportResult[]> ImportEntities(Stream stream, IProgressStatus progress)
 		{
@@ -74,10 +92,18 @@ namespace MelnoTec.ERP.Connection.ServerREST
 					stream.CopyTo(file);
 				}
 
+				var actions = (GetRootProperties().RootActions ?? new List<ERPViewAction>()).Select(a => a.ActionName).ToList();
 				return XDocument.Load(path).Root.Elements("Transaction")
-					.Select(t => new ResXImportResult((string)t.Attribute("Id"), RequestResultType.Success, null))
+					.Select(t => actions.Contains((string)t.Attribute("Data"))
+						? new ResXImportResult((string)t.Attribute("Id"), RequestResultType.Success, null)
+						: new ResXImportResult((string)t.Attribute("Id"), RequestResultType.Error, new InvalidOperationException("The ERP has no view action '" + (string)t.Attribute("Data") + "'.")))
 					.ToArray();
 			});
+		}
+
+		private void OnSettingsChanged(object sender, FileSystemEventArgs e)
+		{
+			Notify(new Notification { Type = NotificationType.SystemConfigurationChanged });
 		}
 
 		private string NewImportPath(string name, string extension)

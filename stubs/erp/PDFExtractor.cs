@@ -1,5 +1,6 @@
 // Stand-in for the ERP library's scan extractor (no package analyses scans): one ScanImportInfo per
-// PDF file and one entity of type "Scan" (FileName, Content) per info, for the owner's view action.
+// PDF file (any other file can't be read as a PDF and throws) and one entity of type "Scan"
+// (FileName, Content) per info, for the owner's view action.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -34,7 +35,7 @@ namespace MelnoTec.ERP.Util
 		}
 
 		/// <summary>
-		/// One info when the file starts with %PDF, else none.
+		/// One info when the file starts with %PDF; any other file throws InvalidDataException.
 		/// </summary>
 		public List<ScanImportInfo> GetScanImportInfos(string path)
 		{
@@ -42,10 +43,12 @@ namespace MelnoTec.ERP.Util
 			byte[] head = new byte[4];
 			using (Stream stream = Open(path))
 			{
-				if (stream.Read(head, 0, 4) == 4 && Encoding.ASCII.GetString(head) == "%PDF")
+				if (stream.Read(head, 0, 4) != 4 || Encoding.ASCII.GetString(head) != "%PDF")
 				{
-					infos.Add(new ScanImportInfo(path));
+					throw new InvalidDataException("The file is not a PDF: " + path);
 				}
+
+				infos.Add(new ScanImportInfo(path));
 			}
 
 			return infos;
@@ -73,9 +76,12 @@ namespace MelnoTec.ERP.Util
 			return collection;
 		}
 
+		/// <summary>
+		/// Reads with read/write sharing; a file held by another process raises FileLockedException.
+		/// </summary>
 		private static Stream Open(string path)
 		{
-			return new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+			return FileLock.Open(path, FileAccess.Read, FileShare.ReadWrite);
 		}
 	}
 }

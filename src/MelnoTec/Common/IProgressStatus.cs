@@ -9,7 +9,7 @@ namespace MelnoTec.Common
 	}
 
 	/// <summary>
-	/// A progress status that maps its 0 to 1000 onto a part of another status.
+	/// A progress status that maps its 0 to 100 (percent) onto a part of another status.
 	/// </summary>
 	public interface IProgressStatusRange : IProgressStatus
 	{

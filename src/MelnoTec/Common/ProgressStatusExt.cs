@@ -11,7 +11,8 @@ namespace MelnoTec.Common
 		}
 
 		/// <summary>
-		/// A status whose 0 to 1000 covers from to to percent of the given status. A non-empty
+		/// A status whose 0 to 100 (percent, as its caller PermissionSyncTask counts) covers from to to
+		/// percent of the given status. A non-empty
 		/// text is reported at the start of the range.
 		/// </summary>
 		public static IProgressStatusRange GetProgressRange(this IProgressStatus status, int from, int to, string text)
@@ -38,7 +39,7 @@ namespace MelnoTec.Common
 
 			public void SetStatus(double progress, string text)
 			{
-				parent.SetStatus(progress < 0 ? progress : (from + (to - from) * progress / 1000) * 10, text);
+				parent.SetStatus(progress < 0 ? progress : (from + (to - from) * progress / 100) * 10, text);
 			}
 		}
 	}

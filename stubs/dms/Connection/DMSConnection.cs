@@ -483,7 +483,7 @@ namespace MelnoTec.DMS.Connection
 				FieldData = ToFieldData(file.Fields, file.Id, null),
 				Archived = file.Archived,
 				OnLastVersion = file.Versions.Count > 0,
-				AccessDenied = !rights.HasFlag(Credential.Visible)
+				AccessDenied = file.AccessDenied || !rights.HasFlag(Credential.Visible)
 			};
 		}
 
@@ -497,12 +497,13 @@ namespace MelnoTec.DMS.Connection
 		}
 
 		/// <summary>
-		/// The highest version, "0.0.0.0" for a file without versions.
+		/// The highest version as the file's version list names it (so it equals that VersionInfo.Version),
+		/// "0.0.0.0" for a file without versions.
 		/// </summary>
 		private static string MaxVersion(StoreFile file)
 		{
-			return (file.Versions.Select(v => new CKVersion(v.Version)).OrderBy(v => v.Major).ThenBy(v => v.Minor).ThenBy(v => v.Patch).ThenBy(v => v.Build).LastOrDefault()
-				?? CKVersion.Zero).ToString();
+			return file.Versions.OrderBy(v => new CKVersion(v.Version).Major).ThenBy(v => new CKVersion(v.Version).Minor).ThenBy(v => new CKVersion(v.Version).Patch)
+				.ThenBy(v => new CKVersion(v.Version).Build).LastOrDefault()?.Version ?? CKVersion.Zero.ToString();
 		}
 
 		private static FileSystemEntry Entry(string id, string name, FileSystemEntryType type)

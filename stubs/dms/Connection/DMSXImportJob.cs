@@ -206,6 +206,11 @@ namespace MelnoTec.DMS.Connection
 						result.AddNonSuccessfull(packageFile, new PacImportNegativeResponse { Code = CodeFileExists, Type = TypeError, Message = name });
 						return true;
 					}
+					else if (target.Archived.HasValue)
+					{
+						// An archived file keeps its content (the program's FileImporter checks the same).
+						throw new ServerRESTException("Datei ist archiviert.", name);
+					}
 				}
 				List<PacFieldData> fields = source.Fields.Select(Map).ToList();
 				using (MemoryStream content = new MemoryStream(package.Contents[packageFile]))
@@ -240,7 +245,8 @@ namespace MelnoTec.DMS.Connection
 				if (description.FileImportDates.TryGetValue(packageFile, out FileImportDate dates))
 				{
 					target.Created = dates.Created;
-					target.CreatedBy = dates.CreatedBy;
+					// As CreateFile: dates without a user keep the importing user.
+					target.CreatedBy = dates.CreatedBy ?? target.CreatedBy;
 					target.Modified = dates.Modified;
 					target.ModifiedBy = dates.ModifiedBy;
 				}

@@ -108,6 +108,12 @@ namespace MelnoTec.DMS.PAC
 		/// True while the file waits for OCR.
 		/// </summary>
 		public bool Ocr { get; set; }
+
+		/// <summary>
+		/// True when the store's user may not see the file: it is listed, but GetFiles reports it as
+		/// AccessDenied.
+		/// </summary>
+		public bool AccessDenied { get; set; }
 	}
 
 	internal sealed class StoreVersion
