@@ -154,9 +154,10 @@ internal abstract class RunSchedule
                 }
             }
 
-            // The cast to int truncates; a time already passed leaves a negative value that is
+            // Rounded up, so a job is not due before its time (a truncated 0.5 s would run it early
+            // and once more at the time); a time already passed leaves a value of 0 or less that is
             // clamped to 0 below, which makes the job due.
-            remaining = Math.Min(remaining, (int)(next - DateTime.Now).TotalSeconds);
+            remaining = Math.Min(remaining, (int)Math.Ceiling((next - DateTime.Now).TotalSeconds));
         }
 
         if (remaining >= 0)

@@ -88,9 +88,10 @@ namespace ImportService.Tests
 		[Fact]
 		public void SwitchesWordsAndValuesAreParsedIgnoringCase()
 		{
-			var line = new CommandLine(new[] { "/C", "cfg.xml", "install", "-s", "/1072000180", "evt" });
+			var line = new CommandLine(new[] { "/C", "cfg.xml", "install", "-s", "/1072000180", "evt", "/d", "/etc/cfg.xml" });
 
 			Assert.Equal("cfg.xml", line["c"]);
+			Assert.Equal("/etc/cfg.xml", line["d"]);
 			Assert.True(line.ParamSpecified("INSTALL"));
 			Assert.True(line.ParamSpecified("s"));
 			Assert.False(line.ValueSpecified("s"));

@@ -9,7 +9,8 @@ namespace MelnoTec.Common
 {
 	/// <summary>
 	/// The process arguments as parameters: "/name", "-name" or a bare word; an argument after a
-	/// parameter that does not start with "/" or "-" is that parameter's value. Names ignore case.
+	/// parameter that does not start with "-", nor with "/" unless it is a path ("/" again after the
+	/// first character, as in "/etc/cfg.xml"), is that parameter's value. Names ignore case.
 	/// </summary>
 	public class CommandLine
 	{
@@ -25,7 +26,7 @@ namespace MelnoTec.Common
 			string last = null;
 			foreach (string arg in args)
 			{
-				bool isSwitch = arg.StartsWith("/") || arg.StartsWith("-");
+				bool isSwitch = (arg.StartsWith("/") && arg.IndexOf('/', 1) < 0) || arg.StartsWith("-");
 				if (!isSwitch && last != null && parameters[last] == null)
 				{
 					parameters[last] = arg;
