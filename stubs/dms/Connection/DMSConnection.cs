@@ -502,8 +502,13 @@ namespace MelnoTec.DMS.Connection
 		/// </summary>
 		private static string MaxVersion(StoreFile file)
 		{
-			return file.Versions.OrderBy(v => new CKVersion(v.Version).Major).ThenBy(v => new CKVersion(v.Version).Minor).ThenBy(v => new CKVersion(v.Version).Patch)
-				.ThenBy(v => new CKVersion(v.Version).Build).LastOrDefault()?.Version ?? CKVersion.Zero.ToString();
+			return file.Versions.Select(v => v.Version).OrderBy(VersionKey).LastOrDefault() ?? CKVersion.Zero.ToString();
+		}
+
+		private static (int, int, int, int) VersionKey(string text)
+		{
+			CKVersion version = new CKVersion(text);
+			return (version.Major, version.Minor, version.Patch, version.Build);
 		}
 
 		private static FileSystemEntry Entry(string id, string name, FileSystemEntryType type)
