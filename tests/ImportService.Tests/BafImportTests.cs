@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using MelnoTec.Common;
@@ -190,28 +189,6 @@ namespace ImportService.Tests
 			string root = Path.Combine(dir.Path, folder);
 			return !Directory.Exists(root) ? new string[0] : Directory.GetFiles(root, "1071977606", SearchOption.AllDirectories)
 				.Select(f => Path.GetFileName(Path.GetDirectoryName(f))).OrderBy(n => n).ToArray();
-		}
-
-		private sealed class LogCapture : TraceListener
-		{
-			private readonly List<string> lines = new List<string>();
-
-			public LogCapture()
-			{
-				Logging.Listeners.Add(this);
-			}
-
-			public string Text => string.Join("\n", lines);
-
-			public override void Write(string message) => lines.Add(message);
-
-			public override void WriteLine(string message) => lines.Add(message);
-
-			protected override void Dispose(bool disposing)
-			{
-				Logging.Listeners.Remove(this);
-				base.Dispose(disposing);
-			}
 		}
 	}
 }

@@ -51,15 +51,6 @@ namespace ImportService.Tests
 				Cfg.Setting(1071987311, ".*"), Cfg.Setting(1071983432, dir.Sub("done")), Cfg.Setting(1071983448, dir.Sub("err")));
 		}
 
-		private static string Capture(Action action)
-		{
-			var log = new StringWriter();
-			var listener = new TextWriterTraceListener(log);
-			Logging.Listeners.Add(listener);
-			try { action(); } finally { Logging.Listeners.Remove(listener); }
-			return log.ToString();
-		}
-
 		[Fact]
 		public void ScheduledRunRunsEveryJobAndReturnsHighestCode()
 		{
@@ -273,11 +264,10 @@ namespace ImportService.Tests
 				? Cfg.Section(1071987736, Cfg.Section(1071987753, Cfg.Setting(1071988031, name)))
 				: Cfg.Section(1071988094, Cfg.Section(1071988083, Cfg.Setting(1071988031, name)));
 			var registry = new ProviderRegistry(Cfg.Load(dir, Cfg.Section(1071988035, Job(dir, "job1071988687a")), bad));
-			int code = 0;
-			string log = Capture(() => code = registry.ProcessJobs(true, true));
-			Assert.Equal(4, code);
-			Assert.Contains("ERROR " + error, log);
-			Assert.DoesNotContain("Prozess wird gestartet", log);
+			using var log = new LogCapture();
+			Assert.Equal(4, registry.ProcessJobs(true, true));
+			Assert.Contains("ERROR " + error, log.Text);
+			Assert.DoesNotContain("Prozess wird gestartet", log.Text);
 		}
 
 		[Fact]
@@ -324,9 +314,10 @@ namespace ImportService.Tests
 		[Fact]
 		public void ListenerSuspenderRestoresListenersAfterAFailingAction()
 		{
-			string log = Capture(() => ListenerSuspender.RunWithoutListeners(() => { Logging.WriteInfo("hidden"); throw new InvalidOperationException("boom"); }));
-			Assert.DoesNotContain("hidden", log);
-			Assert.Contains("ERROR boom", log);
+			using var log = new LogCapture();
+			ListenerSuspender.RunWithoutListeners(() => { Logging.WriteInfo("hidden"); throw new InvalidOperationException("boom"); });
+			Assert.DoesNotContain("hidden", log.Text);
+			Assert.Contains("ERROR boom", log.Text);
 		}
 	}
 }

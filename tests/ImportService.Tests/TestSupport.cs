@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security;
@@ -99,6 +101,31 @@ namespace ImportService.Tests
 			File.WriteAllText(System.IO.Path.Combine(store, "store.json"),
 				"{\"Fields\":[" + string.Join(",", fields.Select(f => "{\"Id\":\"" + f + "\",\"Name\":\"" + f + "\",\"Type\":\"Text\"}")) + "]}");
 			return store;
+		}
+	}
+
+	/// <summary>
+	/// Collects what the program logs while it is not disposed.
+	/// </summary>
+	public sealed class LogCapture : TraceListener
+	{
+		private readonly List<string> lines = new List<string>();
+
+		public LogCapture()
+		{
+			Logging.Listeners.Add(this);
+		}
+
+		public string Text => string.Join("\n", lines);
+
+		public override void Write(string message) => lines.Add(message);
+
+		public override void WriteLine(string message) => lines.Add(message);
+
+		protected override void Dispose(bool disposing)
+		{
+			Logging.Listeners.Remove(this);
+			base.Dispose(disposing);
 		}
 	}
 }
