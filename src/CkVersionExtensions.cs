@@ -60,10 +60,9 @@ static class CkVersionExtensions
                 case 1: verOld.Build = 0; verOld.Patch = 0; verOld.Minor = 0; ++verOld.Major; break;
             }
 
-            // Build and Patch are tested on @this, which already holds carried values, while Minor
-            // is tested on verOld.
-            if (@this.Build > 999) { verOld.Build = 0; ++verOld.Patch; }
-            if (@this.Patch > 999) { verOld.Build = 0; verOld.Patch = 0; ++verOld.Minor; }
+            // The bumped copy carries like the sum above.
+            if (verOld.Build > 999) { verOld.Build = 0; ++verOld.Patch; }
+            if (verOld.Patch > 999) { verOld.Build = 0; verOld.Patch = 0; ++verOld.Minor; }
             if (verOld.Minor > 999) { verOld.Build = 0; verOld.Patch = 0; verOld.Minor = 0; ++verOld.Major; }
 
             @this.Build = verOld.Build;

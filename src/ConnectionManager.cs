@@ -100,6 +100,7 @@ internal sealed class ConnectionManager : Singleton<ConnectionManager>
             if (!allowPacFile)
             {
                 Logging.WriteError("Für diese Verbindung wird eine gültige PAC-Datei benötigt. Geben Sie ERP/DMS/File/@Path korrekt an. Stellen sie sicher, dass die Pfade zum PAC-File Reschreibberechtigt sind.");
+                conn.Dispose();
                 return false;
             }
 
@@ -107,26 +108,29 @@ internal sealed class ConnectionManager : Singleton<ConnectionManager>
             string localpath = dmsconnuri.LocalPath;
             if (!File.Exists(localpath))
             {
-                PACFile pac = PACFile.NewPac(Singleton<DummyProgressStatus, DummyProgressStatus>.Instance, config.GetStringSetting(ConfigAttribs.File), true);
-                pac.SaveTo(Singleton<DummyProgressStatus, DummyProgressStatus>.Instance, localpath);
-                pac.Dispose();
+                using (PACFile pac = PACFile.NewPac(Singleton<DummyProgressStatus, DummyProgressStatus>.Instance, config.GetStringSetting(ConfigAttribs.File), true))
+                {
+                    pac.SaveTo(Singleton<DummyProgressStatus, DummyProgressStatus>.Instance, localpath);
+                }
             }
         }
 
         try
         {
             // Login failure and login exceptions both return false before any field is assigned,
-            // so a failed attempt leaves the manager disconnected.
+            // so a failed attempt leaves the manager disconnected; the new connection is disposed.
             if (!new LoginHelper(conn, new ConsoleLoginHandler(config, Program.IsServiceMode(), conn.Name))
                     .PerformLogin(false, !config.HasSetting(ConfigAttribs.File)).GetValueOrDefault())
             {
                 Logging.WriteError("Verbindung zum DMS-Server '{0}' konnte nicht hergestellt werden. Benutzername und Passwort müssen angegeben werden.", uri);
+                conn.Dispose();
                 return false;
             }
         }
         catch (Exception ex)
         {
             Logging.WriteException(ex);
+            conn.Dispose();
             return false;
         }            
 
@@ -193,8 +197,9 @@ internal sealed class ConnectionManager : Singleton<ConnectionManager>
         info.SetConnectionUri(dmsid);
         info.SetToken(baseurl);
 
-        _erpConnection = new MelnoTec.ERP.Connection.ServerREST.ERPServerRESTConnection(info);
-        _erpConnection.InitializeSession();
+        ERPConnection erpConnection = new MelnoTec.ERP.Connection.ServerREST.ERPServerRESTConnection(info);
+        erpConnection.InitializeSession();
+        _erpConnection = erpConnection;
 
         WeakEventManager<ERPConnection, NotificationEventArgs>
             .AddHandler(_erpConnection, "OnNotificationReceive", OnERPNotificationReceived);
@@ -272,6 +277,7 @@ internal sealed class ConnectionManager : Singleton<ConnectionManager>
             _erpConnection.ConnectionDisconnected();
             _erpConnection.Dispose();
             _erpConnection = null;
+            _erpRootProperties = null;
             _erpRootPropertiesDirty = true;
         }
         if (_dmsConnection != null)
@@ -370,10 +376,9 @@ internal sealed class ConnectionManager : Singleton<ConnectionManager>
 
                 foreach (FileSystemEntry folder in _dmsImportFolders)
                 {
-                    // Add throws on names that differ only by case, because the map ignores case.
-                    // The exception is caught below and the name map may then stay only partly
-                    // filled.
-                    _dmsImportFolderNames.Add(folder.Name, folder.Id);
+                    // Indexer assignment, because the map ignores case: of names that differ only by
+                    // case the last one is kept, and the map holds every other name.
+                    _dmsImportFolderNames[folder.Name] = folder.Id;
                 }
             }
             catch (Exception ex)

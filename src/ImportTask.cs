@@ -79,8 +79,8 @@ internal sealed class ImportTask : ImportProcessorBase
                         }
                         catch (Exception ex)
                         {
-                            stream.Close();
                             inreaderror = ex;
+                            stream.Close();
                             Logging.WriteException(ex);
                         }
                     }));

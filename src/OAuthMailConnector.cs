@@ -289,7 +289,7 @@ internal sealed class OAuthMailConnector : MailConnectionBase
                 {
                     try
                     {
-                        result = clientApp.AcquireTokenSilent(scopes, account).ExecuteAsync().Result;
+                        result = clientApp.AcquireTokenSilent(scopes, account).ExecuteAsync().GetAwaiter().GetResult();
                     }
                     catch (MsalUiRequiredException ex)
                     {

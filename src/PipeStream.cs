@@ -172,7 +172,7 @@ internal sealed class PipeStream : Stream
                 {
                     if (_closed)
                     {
-                        return retVal;
+                        break;
                     }
                     // Waits while nothing has been read yet, while paused, or when keep-open is
                     // off and the request is only partly filled; with keep-open on, a partial
@@ -231,22 +231,25 @@ internal sealed class PipeStream : Stream
         {
             int len;
 
-            // Wenn Schreibpointer und Lesepointer gleich sind, ist der Buffer voll oder leer
-            if (_inpos == _outpos)
+            // Pointers and the full flag are read together under the lock, so a read in between
+            // cannot make a full buffer look empty; the reader only frees more space afterwards.
+            lock (_buf)
             {
-                // Pointers are computed outside the lock; a stale view only causes an extra wait
-                // or a shorter chunk, because the copy itself happens under the lock.
-                len = _full ? 0 : _buf.Length - _outpos;
-            }
-            // Wenn Lesezeiger größer als Schreibzeiger ist, bis zum Lesezeiger schreiben (mehr soll nicht überschrieben werden)
-            else if (_inpos > _outpos)
-            {
-                len = _inpos - _outpos;
-            }
-            // sonst bis zum Ende des Buffers schreiben
-            else
-            {
-                len = _buf.Length - _outpos;
+                // Wenn Schreibpointer und Lesepointer gleich sind, ist der Buffer voll oder leer
+                if (_inpos == _outpos)
+                {
+                    len = _full ? 0 : _buf.Length - _outpos;
+                }
+                // Wenn Lesezeiger größer als Schreibzeiger ist, bis zum Lesezeiger schreiben (mehr soll nicht überschrieben werden)
+                else if (_inpos > _outpos)
+                {
+                    len = _inpos - _outpos;
+                }
+                // sonst bis zum Ende des Buffers schreiben
+                else
+                {
+                    len = _buf.Length - _outpos;
+                }
             }
             len = Math.Min(len, count);
 

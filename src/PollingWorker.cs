@@ -114,12 +114,13 @@ internal abstract class PollingWorker : SessionBase
     }
 
     /// <summary>
-    /// Resets the stop event before starting so a previous Stop does not end the new thread's first
-    /// wait at once.
+    /// Resets the stop flag and event before starting so a previous Stop does not end the new
+    /// thread at once.
     /// </summary>
     public override void Open()
     {
         // initialize Stopflag
+        StopingController = false;
         _stopFlag.Reset();
 
         // start the thread

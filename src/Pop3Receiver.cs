@@ -43,9 +43,9 @@ internal sealed class Pop3Receiver : MailSenderBase
             int resultProcessed = 0;
             lock (server.SyncRoot)
             {
-                // Adds the count of remembered UIDs to the limit, yet only new mails increment
-                // resultProcessed, so up to the limit plus that count new mails can be yielded.
-                int max = Math.Min(entryLimit + processedUids.Count, server.Count);
+                // Only new mails increment resultProcessed, so at most the limit of new mails is
+                // yielded; remembered UIDs are skipped without counting.
+                int max = Math.Min(entryLimit, server.Count);
                 for (int i = 0; i < server.Count && resultProcessed < max; i++)
                 {
                     MessageUid uid = new MessageUid();

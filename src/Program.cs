@@ -230,7 +230,7 @@ internal sealed class Program {
             // Setting Value makes XElement escape the text. The text node's ToString returns the
             // XML-encoded form. Example: a<b becomes a&lt;b.
             xElement.Value = xmlComment;
-            return xElement.LastNode.ToString().Trim('\"');
+            return xElement.LastNode.ToString();
         }
         catch (Exception ex) {
             throw new ExpressionException("Unable to convert to Json: " + ex.Message, ex);

@@ -34,8 +34,8 @@ internal sealed class ResXEntityImporter : IFilterPipeline {
 					foreach (MelnoTec.ERP.Util.ResXImportEntityCollection collection in group.GetEntityCollections()) {
 						string transferId = Guid.NewGuid().ToString();
 						// The group handle is stored with each transfer id. A group with several
-						// collections gets several ids, but only the first one is looked up when
-						// results are matched.
+						// collections gets several ids; the group reports the first one that did
+						// not succeed, or a successful one.
 						idRelation.Add(new KeyValuePair<ArchiveItemBase, string>(group.GetHandle(), transferId));
 						importFile.AddEntities(transferId, collection.Entities.ToArray<MelnoTec.Common.ResXImport.ResXImportEntity>(), collection.Data);
 					}
@@ -68,7 +68,8 @@ internal sealed class ResXEntityImporter : IFilterPipeline {
 		foreach (ResourceGroup entity in results.OfType<ResourceGroup>()) {
 			// Handles are compared by reference, so the result is linked to the very handle object
 			// that was exported.
-			string transactionId = idRelation.FirstOrDefault(x => ReferenceEquals(x.Key, entity.GetHandle())).Value;
+			string transactionId = idRelation.Where(x => ReferenceEquals(x.Key, entity.GetHandle())).Select(x => x.Value)
+				.OrderBy(id => resultsERP.Any(x => string.Equals(x.TransactionId, id) && x.Type == (MelnoTec.ERP.Connection.RequestResultType)0)).FirstOrDefault();
 			if (!string.IsNullOrWhiteSpace(transactionId)) {
 				MelnoTec.ERP.Connection.ResXImportResult result = resultsERP.FirstOrDefault(x => string.Equals(x.TransactionId, transactionId));
 				if (result == null) {

@@ -338,9 +338,6 @@ internal sealed class MailServerSettings : MailConnectionBase
     /// </summary>
     public override void Attach(MailService client)
     {
-        // XOAUTH2 is dropped from the offered mechanisms so that Authenticate uses the configured
-        // user name and password.
-        client.AuthenticationMechanisms.Remove("XOAUTH2");
         try
         {
             Logging.WriteInfo("EMailBank: Connecting to Server={0} Port={1} UseSsl={2}", GetProviderName(), GetPort(), GetUseSsl());
@@ -351,6 +348,9 @@ internal sealed class MailServerSettings : MailConnectionBase
             Logging.WriteException(ex);
             throw new Exception(tr._("E-Mail Importer Connection to the Mail Server failed!"));
         }
+        // XOAUTH2 is dropped from the mechanisms the server offered on Connect, so that
+        // Authenticate uses the configured user name and password.
+        client.AuthenticationMechanisms.Remove("XOAUTH2");
         try
         {
             client.Authenticate(GetUserName(), GetPassword());

@@ -88,6 +88,27 @@ namespace ImportService.Tests
 			Assert.Equal(4, selector.PrepareContext(State(config), new EvaluationVars()).result);
 		}
 
+		/// <summary>
+		/// An ERP session that fails to open is not kept, and a DMS without the ERP plugin shows none of the
+		/// previous ERP's view actions.
+		/// </summary>
+		[Fact]
+		public void ErpSessionIsKeptOnlyOnceOpenAndEndsWithItsDmsConnection()
+		{
+			var manager = Singleton<ConnectionManager, ConnectionManager>.Instance;
+			IConfig withErp = ConnectionManager.GetConnectionSection(Job(Dms.CreateStore(dir, new string[0], dir.Sub("erp")), true));
+			Assert.ThrowsAny<Exception>(() => manager.GetErpConnection(withErp, "x", "y"));
+			Erp("LocalScan", "PictureGridPage");
+			manager.GetErpConnection(withErp, "x", "y").ImportData("t", 0, new string[0], new string[0][], null).Wait();
+			Assert.Equal("LocalScan", manager.GetViewActions().Single().ActionName);
+
+			using (var other = new TempDir())
+			{
+				Assert.Null(manager.GetErpConnection(ConnectionManager.GetConnectionSection(Cfg.Load(other, Cfg.Cloud(Dms.CreateStore(other, new string[0], null)))), "x", "y"));
+				Assert.Empty(manager.GetViewActions());
+			}
+		}
+
 		[Theory]
 		[InlineData("SCAN_IMPORT", "missing", 3, "1071987671")]
 		[InlineData("SCAN_IMPORT", "locked", 7, "DMS-Import fehlgeschlagen")]

@@ -57,12 +57,12 @@ namespace ImportService.Tests
 			using var dir = new TempDir();
 			string logs = Path.Combine(dir.Path, "logs");
 			dir.Write("c.xml", Cfg.Xml(Cfg.Setting(Constants.CFGPARAM_LOGPATH, logs), Cfg.Section(1071988035,
-				Job(dir, "job1071988687a", Cfg.Setting(1071983432, dir.Path + "/${ToJsonString(\"a\\\"b\")}"), Cfg.Setting(1071983448, dir.Path + "/${ToXmlEncoded(\"x<y\")}")),
+				Job(dir, "job1071988687a", Cfg.Setting(1071983432, dir.Path + "/${ToJsonString(\"a\\\"b\")}"), Cfg.Setting(1071983448, dir.Path + "/${ToXmlEncoded(\"x<y\\\"\")}")),
 				Job(dir, "job1071988687b", Cfg.Setting(1071978280, Path.Combine(dir.Path, "missing"))))));
 
 			Assert.Equal(4, Run(dir, "/c c.xml /s", out string output));
 			Assert.True(Directory.Exists(Path.Combine(dir.Path, "a\\u0022b")), output);
-			Assert.True(Directory.Exists(Path.Combine(dir.Path, "x&lt;y")), output);
+			Assert.True(Directory.Exists(Path.Combine(dir.Path, "x&lt;y\"")), output);
 			string log = File.ReadAllText(Path.Combine(logs, "ImportService_" + DateTime.Now.ToString("yyyyMMdd") + ".log"));
 			Assert.Contains("Controller 'job1071988687a': Prozess abgelaufen.", log);
 			Assert.Contains("Controller 'job1071988687b': Prozess abgelaufen.", log);
@@ -90,6 +90,20 @@ namespace ImportService.Tests
 			Assert.Equal(0, Run(dir, "/c c.xml /1072000166", out string output, "Prozess abgelaufen"));
 			Assert.Contains("1072000196", output);
 			Assert.Contains("Thread 'ProviderRegistry' stopped.", output);
+		}
+
+		[Fact]
+		public void WorkerOpenedAgainAfterCloseRunsItsJobs()
+		{
+			using var dir = new TempDir();
+			string done = Path.Combine(dir.Path, "done2");
+			var registry = new ProviderRegistry(Cfg.Load(dir, Cfg.Section(1071988035, Job(dir, "job1071988687a", Cfg.Setting(1071983432, done)))));
+			registry.Close();
+			registry.Open();
+			for (int i = 0; i < 100 && !Directory.Exists(done); i++)
+				System.Threading.Thread.Sleep(100);
+			registry.Close();
+			Assert.True(Directory.Exists(done));
 		}
 
 		[Fact]

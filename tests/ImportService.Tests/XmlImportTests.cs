@@ -208,23 +208,28 @@ namespace ImportService.Tests
 				try
 				{
 					Assert.NotNull(Singleton<ConnectionManager, ConnectionManager>.Instance.GetErpConnection(ConnectionManager.GetConnectionSection(job), "x", "y"));
-					ResourceGroup[] groups = new[] { "OrderImport", "Gone", null }.Select(action =>
+					// The last group's second collection fails, and so does the group.
+					ResourceGroup[] groups = new[] { "OrderImport", "Gone", "", "OrderImport|Gone" }.Select(actions =>
 					{
 						var group = new ResourceGroup();
 						group.SetKey(new ArchiveItemBase());
-						var collection = new ResXImportEntityCollection(action);
-						collection.Entities.Add(new MelnoTec.Common.ResXImport.ResXImportEntity("Order"));
-						group.SetEntityCollections(action == null ? new ResXImportEntityCollection[0] : new[] { collection });
+						group.SetEntityCollections(actions.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries).Select(action =>
+						{
+							var collection = new ResXImportEntityCollection(action);
+							collection.Entities.Add(new MelnoTec.Common.ResXImport.ResXImportEntity("Order"));
+							return collection;
+						}).ToArray());
 						return group;
 					}).ToArray();
 
 					IFailureInfo[] results = new ResXEntityImporter().Filter(groups).ToArray();
 
 					Assert.Equal(groups.Select(g => g.GetHandle()), results.Select(r => r.GetHandle()));
-					Assert.Equal(new[] { 0, 3, 3 }, results.Select(r => r.GetErrorCode()));
+					Assert.Equal(new[] { 0, 3, 3, 3 }, results.Select(r => r.GetErrorCode()));
 					Assert.Contains("'Gone'", results[1].GetErrorMessage());
 					Assert.Equal("1071973397", results[2].GetErrorMessage());
-					Assert.Equal(2, Imported(dir).Single().Elements("Transaction").Count());
+					Assert.Contains("'Gone'", results[3].GetErrorMessage());
+					Assert.Equal(4, Imported(dir).Single().Elements("Transaction").Count());
 				}
 				finally
 				{
